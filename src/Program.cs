@@ -39,7 +39,8 @@ internal class Program {
 
             Console.WriteLine(hash);
         } catch (Exception e) {
-            Console.WriteLine(e.Message);
+            Console.Error.WriteLine(e.Message);
+            Environment.ExitCode = 1;
         }
     }
 

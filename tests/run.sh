@@ -18,9 +18,9 @@ want=$(sha256sum "$tmp/tbs.der" | cut -d' ' -f1 | tr a-f A-F)
 check "signed file" "$(mono "$exe" "$tmp/signed.exe")" "$want"
 
 # The messages for each mistake.
-check "no argument" "$(mono "$exe")" "Please supply a filepath."
-check "missing file" "$(mono "$exe" "$tmp/none.exe")" "Filepath $tmp/none.exe not found"
-check "unsigned file" "$(mono "$exe" "$exe")" "Failed to read the X509 certificate. Is the file signed?"
+check "no argument" "$(mono "$exe" 2>&1)" "Please supply a filepath."
+check "missing file" "$(mono "$exe" "$tmp/none.exe" 2>&1)" "Filepath $tmp/none.exe not found"
+check "unsigned file" "$(mono "$exe" "$exe" 2>&1)" "Failed to read the X509 certificate. Is the file signed?"
 
 echo "$pass passed, $fail failed"
 [ "$fail" -eq 0 ]
